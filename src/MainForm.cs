@@ -1442,10 +1442,10 @@ namespace BrinoZo {
             SceneDefinition scene = SelectedScene();
             if (scene == null || bindingScenes) { return; }
             scene.Name = sceneName.Text.Trim();
-            scene.CaptureId = ChoiceId(captureChoice); scene.CaptureName = captureChoice.Text;
+            scene.CaptureId = ChoiceId(captureChoice); scene.CaptureName = captureChoice.Text.Replace(" (refresh to verify availability)", "");
             scene.CaptureCursor = captureCursor.Checked;
             scene.CameraEnabled = cameraEnabled.Checked;
-            scene.CameraId = ChoiceId(cameraChoice); scene.CameraName = cameraChoice.Text;
+            scene.CameraId = ChoiceId(cameraChoice); scene.CameraName = cameraChoice.Text.Replace(" (refresh to verify availability)", "");
             // Each scene's widescreen size follows the global output size.
             scene.Wide.Width = (int)width.Value; scene.Wide.Height = (int)height.Value;
         }

@@ -91,6 +91,8 @@ namespace BrinoZo.Tests
                     {
                         if (form is MainForm || form.GetType().Name == "LayoutEditorForm") continue;
                         shown = string.Join("\n", Texts(form));
+                        // Mono's message box paints its text itself instead of holding it in a label.
+                        if (shown.Length == 0) shown = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) as string ?? "";
                         form.DialogResult = answer;
                         form.Close();
                         return;

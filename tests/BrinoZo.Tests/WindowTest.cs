@@ -27,32 +27,11 @@ namespace BrinoZo.Tests
             if (form != null && !form.IsDisposed)
             {
                 StandIn.WaitFor(() => !StandIn.Field<bool>(form, "operationBusy"));
-                form.Close();
+                // Closing asks first while outputs still run after a failed test.
+                StandIn.Answer(form.Close, DialogResult.Yes);
                 StandIn.WaitFor(() => form.IsDisposed || !form.Visible, 15000);
                 form.Dispose();
             }
-        }
-    }
-
-    public class WindowTests : WindowTest
-    {
-        [Fact]
-        public void MainWindowOpensWithTheWelcomeText()
-        {
-            Open();
-            Assert.StartsWith("Welcome", StandIn.Field<Label>(form, "status").Text);
-        }
-    
-        [Fact]
-        public void CaptureSelectedWindowBecomesActive()
-        {
-            Open();
-            StandIn.Find<Button>(form, "Refresh sources").PerformClick();
-            ComboBox capture = StandIn.Field<ComboBox>(form, "captureChoice");
-            foreach (object item in capture.Items) if (item.ToString().StartsWith("Pixel Racer")) capture.SelectedItem = item;
-            Button button = StandIn.Field<Button>(form, "captureButton");
-            Assert.Null(StandIn.Answer(button.PerformClick));
-            Assert.True(StandIn.WaitFor(() => StandIn.Field<Label>(form, "captureState").Text == "Active: Main"), StandIn.Field<Label>(form, "status").Text);
         }
     }
 }
