@@ -16,18 +16,11 @@ namespace BrinoZo.Tests
     public class LiveWindowTests : WindowTest
     {
         Button Button(string name) { return StandIn.Field<Button>(form, name); }
-        string Status { get { return StandIn.Field<Label>(form, "status").Text; } }
         string CaptureState { get { return StandIn.Field<Label>(form, "captureState").Text; } }
         Engine Engine { get { return StandIn.Field<Engine>(form, "engine"); } }
         MixerStrip Strip(string name) { return StandIn.Field<MixerStrip>(form, name); }
         PlatformFields Platform(string name) { return StandIn.Field<System.Collections.Generic.List<PlatformFields>>(form, "platforms").Find(p => p.Name == name); }
         bool Idle() { return !StandIn.Field<bool>(form, "operationBusy"); }
-
-        static void Choose(ComboBox choice, string prefix)
-        {
-            foreach (object item in choice.Items) if (item.ToString().StartsWith(prefix)) { choice.SelectedItem = item; return; }
-            throw new InvalidOperationException(prefix + " is not listed");
-        }
 
         /// <summary>Chooses a capture source in the selected scene.</summary>
         void Source(string prefix)

@@ -14,7 +14,6 @@ namespace BrinoZo.Tests
     /// </summary>
     public class SetupWindowTests : WindowTest
     {
-        string Status { get { return StandIn.Field<Label>(form, "status").Text; } }
         ComboBox Choice(string name) { return StandIn.Field<ComboBox>(form, name); }
         string Click(string button) { return StandIn.Answer(StandIn.Find<Button>(form, button).PerformClick); }
         T Platform<T>(string name, string field)
@@ -22,10 +21,6 @@ namespace BrinoZo.Tests
             foreach (object p in StandIn.Field<IList>(form, "platforms"))
                 if (StandIn.Field<string>(p, "Name") == name) return StandIn.Field<T>(p, field);
             return default(T);
-        }
-        void Choose(ComboBox box, string prefix)
-        {
-            foreach (object item in box.Items) if (item.ToString().StartsWith(prefix)) box.SelectedItem = item;
         }
         void Reopen()
         {

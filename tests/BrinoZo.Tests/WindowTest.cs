@@ -22,6 +22,17 @@ namespace BrinoZo.Tests
             return form;
         }
 
+        protected string Status { get { return StandIn.Field<Label>(form, "status").Text; } }
+
+        /// <summary>
+        /// Chooses the first listed item whose text starts with prefix.
+        /// </summary>
+        protected static void Choose(ComboBox choice, string prefix)
+        {
+            foreach (object item in choice.Items) if (item.ToString().StartsWith(prefix)) { choice.SelectedItem = item; return; }
+            throw new InvalidOperationException(prefix + " is not listed");
+        }
+
         public void Dispose()
         {
             if (form != null && !form.IsDisposed)
