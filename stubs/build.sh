@@ -39,5 +39,4 @@ fi
 # The stand-in OBS installation folder: obs.dll and obs64.exe (file version 30.1.2).
 cp "$build/libstandin.so" "$bin/obs.dll"
 mcs -nologo -target:exe -out:"$bin/obs64.exe" "$here/obs64.cs"
-chmod +x "$here/xdg-open"
 echo "stand-in built: $build/libstandin.so, $bin/obs.dll, $bin/obs64.exe"

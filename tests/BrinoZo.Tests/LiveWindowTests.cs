@@ -214,6 +214,14 @@ namespace BrinoZo.Tests
             Assert.Equal(".flv", Path.GetExtension(recording));
             Assert.StartsWith("FLV", File.ReadAllText(recording));
             Assert.True(StandIn.WaitFor(() => Button("playButton").Enabled));
+            // Play test from the working folder the README starts BrinoZo in, where VLC's stand-in is.
+            string log = Path.Combine(folder, "vlc.log"), working = Environment.CurrentDirectory;
+            Environment.SetEnvironmentVariable("BRINOZO_VLC_LOG", log);
+            Environment.CurrentDirectory = StandIn.Stubs;
+            try { Button("playButton").PerformClick(); }
+            finally { Environment.CurrentDirectory = working; }
+            Assert.StartsWith("Review voice, game sound and sync with headphones", Status);
+            Assert.True(StandIn.WaitFor(() => File.Exists(log) && File.ReadAllText(log) == "vlc: playing " + recording + "\n"), log);
         }
 
         [Fact]
