@@ -218,7 +218,7 @@ namespace BrinoZo.Tests
             string log = Path.Combine(folder, "vlc.log"), working = Environment.CurrentDirectory;
             Environment.SetEnvironmentVariable("BRINOZO_VLC_LOG", log);
             Environment.CurrentDirectory = StandIn.Stubs;
-            try { Button("playButton").PerformClick(); }
+            try { Assert.Null(StandIn.Answer(Button("playButton").PerformClick)); }
             finally { Environment.CurrentDirectory = working; }
             Assert.StartsWith("Review voice, game sound and sync with headphones", Status);
             Assert.True(StandIn.WaitFor(() => File.Exists(log) && File.ReadAllText(log) == "vlc: playing " + recording + "\n"), log);
