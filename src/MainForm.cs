@@ -55,6 +55,8 @@ namespace BrinoZo {
         bool? queuedDesktopMute;
         [DllImport("user32.dll")] static extern bool SetWindowDisplayAffinity(IntPtr window, uint affinity);
 
+        // Marks a saved source that the last refresh did not list; never part of the saved name.
+        const string UnverifiedSuffix = " (refresh to verify availability)";
         sealed class NamedChoice {
             public string Id, Name;
             public override string ToString() { return Name; }
@@ -1432,7 +1434,7 @@ namespace BrinoZo {
             for (int i = 0; i < choice.Items.Count; i++) {
                 if (((NamedChoice)choice.Items[i]).Id == (id ?? "")) { choice.SelectedIndex = i; return; }
             }
-            choice.SelectedIndex = choice.Items.Add(new NamedChoice { Id = id ?? "", Name = (string.IsNullOrWhiteSpace(label) ? "Saved selection" : label) + " (refresh to verify availability)" });
+            choice.SelectedIndex = choice.Items.Add(new NamedChoice { Id = id ?? "", Name = (string.IsNullOrWhiteSpace(label) ? "Saved selection" : label) + UnverifiedSuffix });
         }
         /// <summary>
         /// Copies the editor controls into the selected scene. It is skipped while the controls are
@@ -1442,10 +1444,10 @@ namespace BrinoZo {
             SceneDefinition scene = SelectedScene();
             if (scene == null || bindingScenes) { return; }
             scene.Name = sceneName.Text.Trim();
-            scene.CaptureId = ChoiceId(captureChoice); scene.CaptureName = captureChoice.Text.Replace(" (refresh to verify availability)", "");
+            scene.CaptureId = ChoiceId(captureChoice); scene.CaptureName = captureChoice.Text.Replace(UnverifiedSuffix, "");
             scene.CaptureCursor = captureCursor.Checked;
             scene.CameraEnabled = cameraEnabled.Checked;
-            scene.CameraId = ChoiceId(cameraChoice); scene.CameraName = cameraChoice.Text.Replace(" (refresh to verify availability)", "");
+            scene.CameraId = ChoiceId(cameraChoice); scene.CameraName = cameraChoice.Text.Replace(UnverifiedSuffix, "");
             // Each scene's widescreen size follows the global output size.
             scene.Wide.Width = (int)width.Value; scene.Wide.Height = (int)height.Value;
         }
