@@ -20,7 +20,6 @@ namespace BrinoZo.Tests
         Engine Engine { get { return StandIn.Field<Engine>(form, "engine"); } }
         MixerStrip Strip(string name) { return StandIn.Field<MixerStrip>(form, name); }
         PlatformFields Platform(string name) { return StandIn.Field<System.Collections.Generic.List<PlatformFields>>(form, "platforms").Find(p => p.Name == name); }
-        bool Idle() { return !StandIn.Field<bool>(form, "operationBusy"); }
 
         /// <summary>Chooses a capture source in the selected scene.</summary>
         void Source(string prefix)

@@ -27,7 +27,6 @@ namespace BrinoZo.Tests
             Dispose();
             Open();
         }
-        bool Idle() { return StandIn.WaitFor(() => !StandIn.Field<bool>(form, "operationBusy"), 20000); }
 
         [Fact]
         public void MainWindowOpensWithTheWelcomeText()
@@ -172,7 +171,7 @@ namespace BrinoZo.Tests
             Button capture = StandIn.Field<Button>(form, "captureButton");
             Assert.Equal("Choose a camera or turn Camera on off.", StandIn.Answer(capture.PerformClick));
             Assert.Null(Click("List cameras"));
-            Assert.True(Idle());
+            Assert.True(StandIn.WaitFor(Idle, 20000));
             Assert.True(Engine.CanInitialize);
             ComboBox cameras = Choice("cameraChoice");
             Choose(cameras, "USB Video Camera");
@@ -180,7 +179,7 @@ namespace BrinoZo.Tests
             Assert.Null(StandIn.Answer(capture.PerformClick));
             Assert.True(StandIn.WaitFor(() => StandIn.Field<Label>(form, "captureState").Text == "Active: Main"), Status);
             Assert.Null(Click("List cameras"));
-            Assert.True(Idle());
+            Assert.True(StandIn.WaitFor(Idle, 20000));
             Assert.Equal("USB Video Camera", Choice("cameraChoice").Text);
             Assert.Equal(2, Choice("cameraChoice").Items.Count);
         }

@@ -54,13 +54,6 @@ namespace BrinoZo.Tests
             Thread.Sleep(150);
         }
 
-        internal static Engine StartEngine()
-        {
-            var engine = new Engine();
-            engine.Initialize(Engine.DefaultObsPath, 1280, 720, 30);
-            return engine;
-        }
-
         /// <summary>
         /// Pumps window messages until the condition holds or the time runs out.
         /// </summary>

@@ -24,6 +24,9 @@ namespace BrinoZo.Tests
 
         protected string Status { get { return StandIn.Field<Label>(form, "status").Text; } }
 
+        /// <summary>Whether no engine operation is pending.</summary>
+        protected bool Idle() { return !StandIn.Field<bool>(form, "operationBusy"); }
+
         /// <summary>
         /// Chooses the first listed item whose text starts with prefix.
         /// </summary>
@@ -37,7 +40,7 @@ namespace BrinoZo.Tests
         {
             if (form != null && !form.IsDisposed)
             {
-                StandIn.WaitFor(() => !StandIn.Field<bool>(form, "operationBusy"));
+                StandIn.WaitFor(Idle);
                 // Closing asks first while outputs still run after a failed test.
                 StandIn.Answer(form.Close, DialogResult.Yes);
                 StandIn.WaitFor(() => form.IsDisposed || !form.Visible, 15000);
