@@ -305,7 +305,7 @@ public sealed class Engine : IDisposable {
   if(captureCallbacks.TryGetValue(source,out ObsNative.SignalCallback? callback)){ObsNative.signal_handler_disconnect(ObsNative.obs_source_get_signal_handler(source),ObsNative.U("hooked"),callback,IntPtr.Zero);captureCallbacks.Remove(source);}
   ObsNative.obs_source_release(source);
  }
- public void SetCaptureSource(string id,bool cursor){RequireReady();SwitchScene(id,cursor,cameraSource!=IntPtr.Zero,cameraDeviceId,layoutTitle,wideBackground,landscapeBounds,wideCameraBounds,portraitBackground,portraitBounds,portraitCameraBounds);}
+ public void SetCaptureSource(string id,bool cursor){RequireReady();SwitchScene(id,cursor,cameraSource!=IntPtr.Zero,cameraDeviceId,layoutTitle,wideBackground,landscapeBounds,wideCameraBounds,portraitBackground,portraitBounds,portraitCameraBounds,cameraVisible);}
  [Obsolete("Select a source with GetCaptureSources and SetCaptureSource.")]
  public FortniteWindowInfo GetFortniteWindow(){return new FortniteWindowInfo{Available=selectedCapture!=null&&NativeCaptureAvailable(selectedCapture),Title=selectedCapture?.Name??"",Status=GetCaptureStatus(),Handle=selectedCapture?.Handle??IntPtr.Zero,ProcessId=selectedCapture?.ProcessId??0};}
  [Obsolete("Use SetCaptureSource with an explicitly selected window or display.")]
@@ -427,7 +427,7 @@ public sealed class Engine : IDisposable {
   ValidatePlacement(wideVideo,width,height);ValidatePlacement(wideCamera,width,height);ValidatePlacement(portraitVideo,720,1280);ValidatePlacement(portraitCamera,720,1280);
   checkedWide=ValidateBackground(wideImage);checkedPortrait=ValidateBackground(portraitImage);
  }
- public void SwitchScene(string? captureId,bool cursor,bool enableCamera,string? cameraId,string? title,string? wideImage,Rectangle wideVideo,Rectangle wideCamera,string? portraitImage,Rectangle portraitVideo,Rectangle portraitCamera){
+ public void SwitchScene(string? captureId,bool cursor,bool enableCamera,string? cameraId,string? title,string? wideImage,Rectangle wideVideo,Rectangle wideCamera,string? portraitImage,Rectangle portraitVideo,Rectangle portraitCamera,bool showCamera=true){
   RequireReady();ValidateLayout(title,wideImage,wideVideo,wideCamera,portraitImage,portraitVideo,portraitCamera,out string checkedWide,out string checkedPortrait);
   CaptureOption? requested=ResolveCapture(captureId);
   ValidateCamera(enableCamera,cameraId);
@@ -439,14 +439,14 @@ public sealed class Engine : IDisposable {
   try{
    if(requested!=null&&!reuseCapture)newCapture=CreateCapture(requested,cursor);
    if(enableCamera&&newCamera==IntPtr.Zero)newCamera=CreateCamera(cameraId!);
-   built=BuildComposition(newCapture,newCamera,checkedWide,wideVideo,wideCamera,checkedPortrait,portraitVideo,portraitCamera,enableCamera,false);
+   built=BuildComposition(newCapture,newCamera,checkedWide,wideVideo,wideCamera,checkedPortrait,portraitVideo,portraitCamera,enableCamera&&showCamera,false);
    // After frames arrive, the hook must have enabled the source. If it hasn't, the new window did
    // not match, and the whole switch is rolled back.
    if(newCapture!=IntPtr.Zero&&newCapture!=visual){StageVideo(newCapture,"The selected capture source");stagedCapture=true;if(!NativeCaptureAvailable(requested)||!ObsNative.obs_source_enabled(newCapture))throw new InvalidOperationException("The selected window changed or did not match the captured window. The previous scene remains active; refresh and select the intended source again.");}
    if(newCamera!=IntPtr.Zero&&newCamera!=cameraSource){StageVideo(newCamera,"The selected camera");stagedCamera=true;}
    // Active external outputs must still have ready content under the new layout before anything is
    // committed.
-   ValidateLiveCanvases(newCapture,requested,newCamera,enableCamera,checkedWide,wideVideo,wideCamera,checkedPortrait,portraitVideo,portraitCamera);}
+   ValidateLiveCanvases(newCapture,requested,newCamera,enableCamera&&showCamera,checkedWide,wideVideo,wideCamera,checkedPortrait,portraitVideo,portraitCamera);}
   catch{
    // Staging references are dropped before sources are released, so each inc_showing stays
    // balanced.
@@ -457,7 +457,7 @@ public sealed class Engine : IDisposable {
   // Fields and the composition change together under the gate, so GuardCapture never sees a new
   // capture paired with an old composition.
   lock(compositionGate){
-   visual=newCapture;cameraSource=newCamera;selectedCapture=requested;captureCursor=cursor;cameraDeviceId=enableCamera?cameraId!:"";cameraVisible=enableCamera;
+   visual=newCapture;cameraSource=newCamera;selectedCapture=requested;captureCursor=cursor;cameraDeviceId=enableCamera?cameraId!:"";cameraVisible=enableCamera&&showCamera;
    StoreLayout(title,checkedWide,wideVideo,wideCamera,checkedPortrait,portraitVideo,portraitCamera);
    CommitComposition(built!);
   }

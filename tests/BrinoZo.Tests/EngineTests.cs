@@ -177,6 +177,10 @@ namespace BrinoZo.Tests
             engine.SetCamera(true, "cam-usb-1");
             Assert.True(engine.CameraReady);
             Assert.True(engine.CaptureReady);
+            engine.ApplyLayout("Test", null, new Rectangle(0, 0, 1280, 720), new Rectangle(960, 540, 320, 180), null, Rectangle.Empty, Rectangle.Empty, false);
+            engine.SetCaptureSource(Id("Pixel Racer"), true);
+            Assert.True(engine.CameraEnabled);
+            Assert.DoesNotContain("camera", Frames(Record()).Last());
             engine.SetCamera(false, "");
             Assert.False(engine.CameraEnabled);
         }
