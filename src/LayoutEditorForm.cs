@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Security.Principal;
 using System.Windows.Forms;
-using System.Web;
-using System.Web.Script.Serialization;
 
 namespace BrinoZo {
 /// <summary>

@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Web.Script.Serialization;
 namespace BrinoZo {
     /// <summary>
     /// Server and Key start empty rather than null, and new destinations start enabled.
