@@ -106,7 +106,7 @@ public sealed class HotkeyManager:IDisposable
       if(modifier!=0){if((modifiers&modifier)!=0)throw new InvalidDataException("Repeated hotkey modifier.");modifiers|=modifier;continue;}
       // Bare digits are handled here because Enum.TryParse accepts numeric strings, so "5" would
       // become Keys value 5 rather than the 5 key. '0'-'9' map to 48-57, the same as D0-D9.
-      if(key==0&&part.Length==1&&part[0]>='0'&&part[0]<='9'){key=(uint)part[0];continue;}
+      if(key==0&&part.Length==1&&part[0]>='0'&&part[0]<='9'){key=part[0];continue;}
       Keys parsed;int value;
       // Rejects a second key and empty parts such as "Ctrl++M".
       if(key!=0||part.Length==0||!Enum.TryParse(part,true,out parsed))throw new InvalidDataException("Use a chord such as Ctrl+Alt+M or leave it blank.");

@@ -208,7 +208,7 @@ internal sealed class LayoutEditorForm : Form {
 
     private static Label Label(string text, int height, bool bold) {
         return new Label { Text = text, Width = 248, Height = height, Margin = new Padding(0, 9, 0, 2),
-            Font = new Font("Segoe UI", bold ? 9F : 9F, bold ? FontStyle.Bold : FontStyle.Regular),
+            Font = new Font("Segoe UI", 9F, bold ? FontStyle.Bold : FontStyle.Regular),
             ForeColor = Color.FromArgb(175, 190, 211) };
     }
 
@@ -224,7 +224,7 @@ internal sealed class LayoutEditorForm : Form {
             layer.SelectedIndex = Current.SelectedLayer;
             float[] values = { p.X, p.Y, p.Width, p.Height };
             for (int i = 0; i < 4; i++)
-                geometry[i].Value = Math.Max(0, Math.Min(100, (decimal)((float)values[i]) * 100m));
+                geometry[i].Value = Math.Max(0, Math.Min(100, (decimal)values[i] * 100m));
             context.Text = Current.Layout.Width + " × " + Current.Layout.Height + " canvas\nCoordinates follow the output size.";
             photoName.Text = string.IsNullOrWhiteSpace(Current.Layout.BackgroundPath) ? "No photo · dark background" : Path.GetFileName(Current.Layout.BackgroundPath);
             showCamera.Checked = Current.ShowCamera;

@@ -66,7 +66,7 @@ namespace BrinoZo {
             Text = "BrinoZo 0.3.0-beta / Creator studio";
             BackColor = bg; ForeColor = text; Font = new Font("Segoe UI", 9F);
             try {
-                Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+                Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             } catch {
             }
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -1242,11 +1242,11 @@ namespace BrinoZo {
                 obsPath.Text = profile.ObsPath ?? Engine.DefaultObsPath;
                 // Out-of-range saved values are clamped to the control limits rather than
                 // rejected. For example, a width of 5000 loads as 3840.
-                width.Value = Math.Max(width.Minimum, Math.Min(width.Maximum, (decimal)profile.Width));
-                height.Value = Math.Max(height.Minimum, Math.Min(height.Maximum, (decimal)profile.Height));
+                width.Value = Math.Max(width.Minimum, Math.Min(width.Maximum, profile.Width));
+                height.Value = Math.Max(height.Minimum, Math.Min(height.Maximum, profile.Height));
                 fps.SelectedItem = profile.Fps == 60 ? "60" : "30";
-                bitrate.Value = Math.Max(bitrate.Minimum, Math.Min(bitrate.Maximum, (decimal)profile.Bitrate));
-                portraitBitrate.Value = Math.Max(portraitBitrate.Minimum, Math.Min(portraitBitrate.Maximum, (decimal)profile.PortraitBitrate));
+                bitrate.Value = Math.Max(bitrate.Minimum, Math.Min(bitrate.Maximum, profile.Bitrate));
+                portraitBitrate.Value = Math.Max(portraitBitrate.Minimum, Math.Min(portraitBitrate.Maximum, profile.PortraitBitrate));
                 // A missing encoder id falls back to the first built-in choice. Saved ids are
                 // trusted as available until a session lists the real encoders.
                 SelectEncoderId(string.IsNullOrWhiteSpace(profile.EncoderId) ? "jim_nvenc" : profile.EncoderId, true);
