@@ -294,8 +294,7 @@ public sealed class Engine : IDisposable {
       string.Equals(ObsNative.S(executablePointer),selection.Executable,StringComparison.OrdinalIgnoreCase);
      ObsNative.obs_source_set_enabled(source,exact);
     };
-    ObsNative.SignalCallback callback=captureCallbacks[source];
-    ObsNative.signal_handler_connect(ObsNative.obs_source_get_signal_handler(source),ObsNative.U("hooked"),callback,IntPtr.Zero);
+    ObsNative.signal_handler_connect(ObsNative.obs_source_get_signal_handler(source),ObsNative.U("hooked"),captureCallbacks[source],IntPtr.Zero);
    }
    return source;}
   finally{ObsNative.obs_data_release(data);}}
@@ -611,7 +610,7 @@ public sealed class Engine : IDisposable {
    float current=float.NegativeInfinity;
    // Reads 8 native floats from the peak array and keeps the highest finite value. NaN and
    // infinity entries are skipped.
-   for(int i=0;i<8;i++){int raw=Marshal.ReadInt32(peak,i*4);FloatBits value=new(){Bits=raw};if(!float.IsNaN(value.Value)&&!float.IsInfinity(value.Value)&&value.Value>current)current=value.Value;}
+   for(int i=0;i<8;i++){FloatBits value=new(){Bits=Marshal.ReadInt32(peak,i*4)};if(!float.IsNaN(value.Value)&&!float.IsInfinity(value.Value)&&value.Value>current)current=value.Value;}
    // Finite peaks are clamped to -60..0 dB. Silence stays negative infinity.
    if(!float.IsNegativeInfinity(current))current=Math.Max(-60f,Math.Min(0f,current));
    // Written on the native audio thread. LastFrame uses Interlocked so the 64-bit timestamp is

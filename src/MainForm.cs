@@ -139,8 +139,8 @@ namespace BrinoZo {
         }
 
         Label TextLabel(string value, int size, Color color) {
-            Label l = new Label { Text = value, AutoSize = true, Font = new Font("Segoe UI", size),
-                ForeColor = color, Margin = new Padding(0, 3, 8, 3) }; return l;
+            return new Label { Text = value, AutoSize = true, Font = new Font("Segoe UI", size),
+                ForeColor = color, Margin = new Padding(0, 3, 8, 3) };
         }
         ComboBox Choice(int size) {
             ComboBox combo = new ComboBox { Width = size, DropDownStyle = ComboBoxStyle.DropDownList,
@@ -173,9 +173,8 @@ namespace BrinoZo {
         }
         FlowLayoutPanel Flow() { return new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty }; }
         TableLayoutPanel Card(int rows) {
-            TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1,
+            return new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1,
                 RowCount = rows, BackColor = card, Padding = new Padding(14), Margin = new Padding(0, 0, 10, 0) };
-            return root;
         }
 
         void BuildUi() {
@@ -481,8 +480,7 @@ namespace BrinoZo {
         string SafeError(Exception ex) {
             string message = ex.Message ?? "Operation failed.";
             foreach (PlatformFields p in platforms) {
-                string[] secrets = new string[] { p.Server.Text, p.Key.Text };
-                foreach (string value in secrets) {
+                foreach (string value in new[] { p.Server.Text, p.Key.Text }) {
                     if (!string.IsNullOrEmpty(value)) { message = message.Replace(value, "[redacted]"); }
                 }
             }
@@ -1041,8 +1039,7 @@ namespace BrinoZo {
             pauseButton.Enabled = ready && running && !audioOnly;
             // IsPaused is only read when no native operation is running.
             pauseButton.Text = running && !operationBusy && engine.IsPaused ? "Resume program" : "Pause program";
-            MixerStrip[] strips = new MixerStrip[] { desktop, microphone };
-            foreach (MixerStrip strip in strips) {
+            foreach (MixerStrip strip in new[] { desktop, microphone }) {
                 strip.Enabled.Enabled = strip.Device.Enabled = strip.Volume.Enabled = strip.Muted.Enabled = ready;
             }
             foreach (PlatformFields fields in platforms) {
@@ -1055,8 +1052,7 @@ namespace BrinoZo {
         }
 
         void ResetMeters() {
-            MixerStrip[] strips = new MixerStrip[] { desktop, microphone };
-            foreach (MixerStrip strip in strips) {
+            foreach (MixerStrip strip in new[] { desktop, microphone }) {
                 strip.Meter.UpdateLevel(float.NegativeInfinity, false);
                 strip.Level.Text = "Not started";
                 strip.Level.ForeColor = muted;
@@ -1092,7 +1088,7 @@ namespace BrinoZo {
         void Tick(object sender, EventArgs e) {
             if (closing) { return; }
             try {
-                TimeSpan cpu = clock.Elapsed; double elapsed = cpu.TotalSeconds;
+                double elapsed = clock.Elapsed.TotalSeconds;
                 bool statsDue = elapsed - lastStats >= 1.0;
                 if (statsDue) {
                     using (Process process = Process.GetCurrentProcess()) {
