@@ -107,12 +107,11 @@ public sealed class HotkeyManager:IDisposable
       // Bare digits are handled here because Enum.TryParse accepts numeric strings, so "5" would
       // become Keys value 5 rather than the 5 key. '0'-'9' map to 48-57, the same as D0-D9.
       if(key==0&&part.Length==1&&part[0]>='0'&&part[0]<='9'){key=part[0];continue;}
-      Keys parsed;int value;
+      Keys parsed;
       // Rejects a second key and empty parts such as "Ctrl++M".
       if(key!=0||part.Length==0||!Enum.TryParse(part,true,out parsed))throw new InvalidDataException("Use a chord such as Ctrl+Alt+M or leave it blank.");
-      // 65-90 are A-Z, 48-57 are D0-D9 and 112-134 are F1-F23.
-      value=(int)parsed;if(!((value>=65&&value<=90)||(value>=48&&value<=57)||(value>=112&&value<=134)))throw new InvalidDataException("Hotkey keys must be A-Z, 0-9 or F1-F23 (D0-D9 aliases also work).");
-      key=(uint)value;
+      if(!((parsed>=Keys.A&&parsed<=Keys.Z)||(parsed>=Keys.D0&&parsed<=Keys.D9)||(parsed>=Keys.F1&&parsed<=Keys.F23)))throw new InvalidDataException("Hotkey keys must be A-Z, 0-9 or F1-F23 (D0-D9 aliases also work).");
+      key=(uint)parsed;
     }
     // Shift alone is not enough.
     if(key==0||(modifiers&(0x0002|0x0001|0x0008))==0)throw new InvalidDataException("Hotkeys need Ctrl, Alt or Win plus a letter, digit or function key.");

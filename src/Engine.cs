@@ -414,11 +414,10 @@ public sealed class Engine : IDisposable {
   if(string.IsNullOrWhiteSpace(path))return"";if(path!.StartsWith(@"\\",StringComparison.Ordinal)||path.IndexOf("://",StringComparison.Ordinal)>=0)throw new ArgumentException("Choose a local PNG or JPEG image.");
   if(!Path.IsPathRooted(path)||Path.GetPathRoot(path)!.Length!=3)throw new ArgumentException("Choose an absolute local image path on a drive.");string file=Path.GetFullPath(path);
   string extension=Path.GetExtension(file).ToLowerInvariant();if(extension!=".png"&&extension!=".jpg"&&extension!=".jpeg")throw new ArgumentException("Background images must be PNG or JPEG.");
-  // 20 MiB is 20,971,520 bytes.
-  var info=new FileInfo(file);if(!info.Exists||info.Length>20L*1024L*1024L)throw new ArgumentException("Background image is missing or larger than 20 MiB.");
+  var info=new FileInfo(file);if(!info.Exists||info.Length>BackgroundAsset.MaximumBytes)throw new ArgumentException("Background image is missing or larger than 20 MiB.");
   // The decoded format is checked, not the extension. 6000x4000 passes exactly at 24,000,000
   // pixels, while 8192x8192 fails the pixel limit.
-  using(var image=Image.FromFile(file)){if(image.RawFormat.Guid!=ImageFormat.Png.Guid&&image.RawFormat.Guid!=ImageFormat.Jpeg.Guid)throw new ArgumentException("The selected file must contain a PNG or JPEG image.");if(image.Width>8192||image.Height>8192||(long)image.Width*image.Height>24000000)throw new ArgumentException("Background image must be at most 8192 pixels per side and 24 megapixels.");}
+  using(var image=Image.FromFile(file)){if(image.RawFormat.Guid!=ImageFormat.Png.Guid&&image.RawFormat.Guid!=ImageFormat.Jpeg.Guid)throw new ArgumentException("The selected file must contain a PNG or JPEG image.");if(image.Width>BackgroundAsset.MaximumSide||image.Height>BackgroundAsset.MaximumSide||(long)image.Width*image.Height>BackgroundAsset.MaximumPixels)throw new ArgumentException("Background image must be at most 8192 pixels per side and 24 megapixels.");}
   return file;
  }
  void ValidateLayout(string? title,string? wideImage,Rectangle wideVideo,Rectangle wideCamera,string? portraitImage,Rectangle portraitVideo,Rectangle portraitCamera,out string checkedWide,out string checkedPortrait){
