@@ -283,7 +283,6 @@ public sealed class Engine : IDisposable {
     // The window source starts disabled. The hooked handler enables it only when the hooked
     // window's title, class and executable all match the selection and its title is still unique.
     ObsNative.obs_source_set_enabled(source,false);
-    // The source stays disabled unless the hooked window matches the selected title, class and executable exactly.
     captureCallbacks[source]=(unused,callData)=>{
      IntPtr titlePointer=IntPtr.Zero,classPointer=IntPtr.Zero,executablePointer=IntPtr.Zero;
      bool copied=ObsNative.calldata_get_string(callData,ObsNative.U("title"),out titlePointer)&&ObsNative.calldata_get_string(callData,ObsNative.U("class"),out classPointer)&&ObsNative.calldata_get_string(callData,ObsNative.U("executable"),out executablePointer);
