@@ -84,7 +84,7 @@ public sealed class Engine : IDisposable {
  string activeEncoder="";int activeBitrate;
 
  void Report(string text){Action<string>? a=Status;if(a!=null)try{a(text);}catch{}}
- Output? camera,recording;
+ Output? virtualCamera,recording;
  /// <summary>
  /// Pending covers connecting and reconnecting before native reports the output as active. Ended
  /// covers a received stop signal while native may still report active. A released handle is never
@@ -98,7 +98,7 @@ public sealed class Engine : IDisposable {
   ObsNative.obs_source_get_width(cameraSource)>0&&ObsNative.obs_source_get_height(cameraSource)!=0;
  public bool MicrophoneLimiterEnabled=>microphoneLimiterEnabled;
  public string[] EncoderIds=>(string[])encoderIds.Clone();
- public bool VirtualCameraActive=>Busy(camera);
+ public bool VirtualCameraActive=>Busy(virtualCamera);
  public bool RecordingActive=>Busy(recording);
  public bool OutputsActive=>outputs.Any(Busy);
 
@@ -185,7 +185,7 @@ public sealed class Engine : IDisposable {
  /// <summary>
  /// Uses the newest versioned input type when one exists, and otherwise the id passed in.
  /// </summary>
- string Latest(string id)=>ObsNative.S(ObsNative.obs_get_latest_input_type_id(ObsNative.U(id)))is {Length:>0}q?q:id;
+ string Latest(string id)=>ObsNative.S(ObsNative.obs_get_latest_input_type_id(ObsNative.U(id)))is {Length:>0}latest?latest:id;
 
  void ReplaceVisual(IntPtr source){
   if(source==IntPtr.Zero)throw new InvalidOperationException("The selected video source could not be created.");
@@ -743,7 +743,7 @@ public sealed class Engine : IDisposable {
  }
  static string StopReason(long code)=>code switch{0=>"Stopped",-1=>"Invalid output path",-2=>"Connection failed",-3=>"Stream rejected (check key and account access)",-5=>"Disconnected",-6=>"Unsupported output",-7=>"Disk full",-8=>"Encoder failed",_=>"Output error "+code};
  public void StartVirtualCamera()=>throw new NotSupportedException("Virtual camera output is not supported. Direct publishing to TikTok requires its authorized server and stream key.");
- public void StopVirtualCamera(){if(camera!=null){StopOutput(camera);ReleaseOutput(camera);camera=null;}}
+ public void StopVirtualCamera(){if(virtualCamera!=null){StopOutput(virtualCamera);ReleaseOutput(virtualCamera);virtualCamera=null;}}
 
  void EnsureEncoders(string encoderId,int bitrate){
   if(bitrate<500||bitrate>20000)throw new ArgumentException("Choose a video bitrate between 500 and 20000 Kbps.");
@@ -860,7 +860,7 @@ public sealed class Engine : IDisposable {
   text.AppendFormat(CultureInfo.InvariantCulture,"{0:F1} FPS | render {1:F2} ms | render lag {2}/{3}",ObsNative.obs_get_active_fps(),ObsNative.obs_get_average_frame_time_ns()/1_000_000.0,ObsNative.obs_get_lagged_frames(),ObsNative.obs_get_total_frames());
   // Bytes are divided by 1,048,576 to show MiB.
   foreach(var output in outputs)text.AppendFormat(CultureInfo.InvariantCulture,"\r\n{0}: {1} | {2:F1} MB sent | {3} network-dropped frames | {4}x{5}",output.Label,output.State,ObsNative.obs_output_get_total_bytes(output.Handle)/1_048_576.0,ObsNative.obs_output_get_frames_dropped(output.Handle),ObsNative.obs_output_get_width(output.Handle),ObsNative.obs_output_get_height(output.Handle));
-  if(camera!=null)text.Append("\r\nVirtual camera: "+camera.State+" (video only)");
+  if(virtualCamera!=null)text.Append("\r\nVirtual camera: "+virtualCamera.State+" (video only)");
   if(recording!=null)text.AppendFormat("\r\nLocal recording: {0} | {1} frames",recording.State,ObsNative.obs_output_get_total_frames(recording.Handle));return text.ToString();
  }
  public void Dispose() {
