@@ -208,11 +208,11 @@ namespace BrinoZo {
             TabPage destinations = new TabPage("CHOOSE DESTINATIONS"){ BackColor = bg, Padding = new Padding(0, 8, 0, 0) };
             TabPage control = new TabPage("Engine & help"){ BackColor = card, Padding = new Padding(14) };
             outputTabs.TabPages.AddRange(new[] { destinations, control });
-            TableLayoutPanel pair = DestinationPair(destinations);
-            AddPlatform(pair, 0, "YouTube", true, "rtmps://a.rtmps.youtube.com:443/live2", false);
-            AddPlatform(pair, 1, "TikTok", false, "", true);
-            AddPlatform(pair, 2, "Twitch", false, "rtmps://ingest.global-contribute.live-video.net/app", false);
-            AddPlatform(pair, 3, "Kick", false, "", false);
+            TableLayoutPanel grid = DestinationGrid(destinations);
+            AddPlatform(grid, 0, "YouTube", true, "rtmps://a.rtmps.youtube.com:443/live2", false);
+            AddPlatform(grid, 1, "TikTok", false, "", true);
+            AddPlatform(grid, 2, "Twitch", false, "rtmps://ingest.global-contribute.live-video.net/app", false);
+            AddPlatform(grid, 3, "Kick", false, "", false);
             BuildSettings(control);
             BuildScenes();
             BuildHotkeys();
@@ -344,15 +344,15 @@ namespace BrinoZo {
             root.Controls.Add(p, 0, 0); root.Controls.Add(control, 0, 1); page.Controls.Add(root);
         }
 
-        TableLayoutPanel DestinationPair(TabPage tab) {
-            TableLayoutPanel pair = new TableLayoutPanel { Dock = DockStyle.Fill,
+        TableLayoutPanel DestinationGrid(TabPage tab) {
+            TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Fill,
                 ColumnCount = 4, RowCount = 1 };
-            for (int i = 0; i < 4; i++) pair.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
-            tab.Controls.Add(pair);
-            return pair;
+            for (int i = 0; i < 4; i++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
+            tab.Controls.Add(grid);
+            return grid;
         }
 
-        PlatformFields AddPlatform(TableLayoutPanel pair, int column, string name, bool enabled, string server, bool isTikTok) {
+        PlatformFields AddPlatform(TableLayoutPanel grid, int column, string name, bool enabled, string server, bool isTikTok) {
             PlatformFields p = new PlatformFields { Name = name };
             TableLayoutPanel card = Card(4); card.Padding = new Padding(10, 8, 10, 8);
             card.Margin = column < 3 ? new Padding(0, 0, 8, 0) : Padding.Empty;
@@ -376,7 +376,7 @@ namespace BrinoZo {
                 bottom.Controls.Add(p.ReadyAck, 0, 1); card.Controls.Add(bottom, 0, 3);
             } else { card.Controls.Add(p.Hint, 0, 3); }
             p.Enabled.CheckedChanged += delegate { UpdatePlatform(p); }; platforms.Add(p);
-            pair.Controls.Add(card, column, 0); UpdatePlatform(p); return p;
+            grid.Controls.Add(card, column, 0); UpdatePlatform(p); return p;
         }
 
         Control LabeledField(string label, TextBox field) {
