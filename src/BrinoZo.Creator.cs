@@ -67,10 +67,10 @@ public sealed class HotkeyBinding
   /// <summary>Creates the blank operator-configured hotkey set.</summary>
   public static List<HotkeyBinding> Defaults()
   {
-    var copy=new List<HotkeyBinding>();
+    var bindings=new List<HotkeyBinding>();
     // A blank chord means the action is unbound; Parse returns key 0 and Apply skips it.
-    foreach(string action in HotkeyManager.Actions)copy.Add(new HotkeyBinding{Action=action,Chord=""});
-    return copy;
+    foreach(string action in HotkeyManager.Actions)bindings.Add(new HotkeyBinding{Action=action,Chord=""});
+    return bindings;
   }
 }
 
